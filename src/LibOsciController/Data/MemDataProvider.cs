@@ -85,7 +85,7 @@ namespace MelviRix.Data.Provider
 		public double Scale { get; set; }
 		public double Offset { get; set; }
 
-		public long OriginNo { get { return blocks.Count > 0 ? blocks[0].Key : nextNo; } }
+		public long OriginNo { get { return blocks.Count > 0 ? blocks[0].No : nextNo; } }
 		public long NextNo { get { return nextNo; } }
 
 		internal FastChannelData(long originNo, int bufferSize)
@@ -99,7 +99,7 @@ namespace MelviRix.Data.Provider
 			if (data.Count == 0)
 				return;
 
-			blocks.Add(new KeyValuePair<long, List<Int16>>(dataNo, new List<Int16>(data)));
+			blocks.Add(new Block { No = dataNo, Data = new List<Int16>(data) });
 			nextNo = dataNo + data.Count;
 		}
 
@@ -111,9 +111,9 @@ namespace MelviRix.Data.Provider
 			for (var i = blocks.Count - 1; i > 0; i--)
 			{
 				var prev = blocks[i - 1];
-				if (prev.Key + prev.Value.Count == blocks[i].Key)
+				if (prev.No + prev.Data.Count == blocks[i].No)
 				{
-					prev.Value.AddRange(blocks[i].Value);
+					prev.Data.AddRange(blocks[i].Data);
 					blocks.RemoveAt(i);
 				}
 			}
@@ -125,17 +125,15 @@ namespace MelviRix.Data.Provider
 		public void LimitDataNum()
 		{
 			var keepFrom = nextNo - bufferSize;
-			while (blocks.Count > 0 && blocks[0].Key < keepFrom)
+			while (blocks.Count > 0 && blocks[0].No < keepFrom)
 			{
 				var first = blocks[0];
-				var drop = (int)Math.Min(keepFrom - first.Key, first.Value.Count);
+				var drop = (int)Math.Min(keepFrom - first.No, first.Data.Count);
 
-				blocks.RemoveAt(0);
-				if (drop < first.Value.Count)
-				{
-					first.Value.RemoveRange(0, drop);
-					blocks.Insert(0, new KeyValuePair<long, List<Int16>>(first.Key + drop, first.Value));
-				}
+				first.Data.RemoveRange(0, drop);
+				first.No += drop;
+				if (first.Data.Count == 0)
+					blocks.RemoveAt(0);
 			}
 		}
 
@@ -144,16 +142,23 @@ namespace MelviRix.Data.Provider
 			var ret = new List<Int16>();
 			foreach (var block in blocks)
 			{
-				var from = Math.Max(startDataNo, block.Key);
-				var to = Math.Min(endDataNo + 1, block.Key + block.Value.Count);
+				var from = Math.Max(startDataNo, block.No);
+				var to = Math.Min(endDataNo + 1, block.No + block.Data.Count);
 				if (from < to)
-					ret.AddRange(block.Value.GetRange((int)(from - block.Key), (int)(to - from)));
+					ret.AddRange(block.Data.GetRange((int)(from - block.No), (int)(to - from)));
 			}
 
 			return ret;
 		}
 
-		private List<KeyValuePair<long, List<Int16>>> blocks = new List<KeyValuePair<long, List<Int16>>>();
+		// 数据块: 开始NO与数据
+		private class Block
+		{
+			public long No;
+			public List<Int16> Data;
+		}
+
+		private List<Block> blocks = new List<Block>();
 		private long nextNo;
 		private int bufferSize;
 	}
