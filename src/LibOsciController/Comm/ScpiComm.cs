@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 
@@ -24,7 +25,7 @@ namespace MelviRix.Osci
 			Close();
 
 			string idn;
-			var ret = Connect(host) && Query("*IDN?", out idn) && idn.Split(',').Length > 1 && idn.Split(',')[1] == model;
+			var ret = Connect(host) && Query("*IDN?", out idn) && idn.Split(',').ElementAtOrDefault(1) == model;
 			if (!ret)
 				Close();
 
