@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using MelviRix.Data.Provider;
 using Xunit;
 
@@ -109,6 +110,19 @@ namespace MelviRix.Osci.Tests
 					Assert.Equal(Path.Combine(dir, "wave"), Path.GetDirectoryName(values[5]));
 					AssertRaw(File.ReadAllBytes(values[5]), scale, ch);
 				}
+
+				// the device goes away partway through a long waveform: the data files are closed all the same
+				File.Delete(path);
+				File.Delete(Path.Combine(dir, "wave", "ch1.dat"));
+				sim.Device.RecordLength = 10000000;
+				Assert.True(controller.StartSingleAcq() && controller.ForceTrigger());
+				var read = Task.Run(() => controller.GetLastWaveform(out exist, out provider, out triggerDataNo));
+				var ch1 = new FileInfo(Path.Combine(dir, "wave", "ch1.dat"));
+				Assert.True(Sim.WaitFor(() => { ch1.Refresh(); return ch1.Exists && ch1.Length > 0; }));
+				sim.Device.Stop();
+				Assert.False(read.Result);
+				new FileStream(ch1.FullName, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+				Assert.True(File.Exists(path));
 				Directory.Delete(dir, true);
 			}
 		}

@@ -339,10 +339,10 @@ namespace MelviRix.Osci
                         if (ret == true)
                         {
                             ret = GetWaveformTriggerPos(chList, out triggerDataNo);
-
-                            // 关闭数据文件写入器
-                            CloseFileWriter(fileDataProvider);
                         }
+
+                        // 关闭数据文件写入器
+                        CloseFileWriter(fileDataProvider);
 
                         // 错误情况下 先释放数据
                         if (ret == false)
