@@ -87,7 +87,7 @@ namespace MelviRix.Osci.Tests
 		}
 
 		[Fact]
-		public void GetLastWaveformWritesTheDataFile()
+		public async Task GetLastWaveformWritesTheDataFile()
 		{
 			using (var sim = new Sim("DLM"))
 			{
@@ -120,7 +120,7 @@ namespace MelviRix.Osci.Tests
 				var ch1 = new FileInfo(Path.Combine(dir, "wave", "ch1.dat"));
 				Assert.True(Sim.WaitFor(() => { ch1.Refresh(); return ch1.Exists && ch1.Length > 0; }));
 				sim.Device.Stop();
-				Assert.False(read.Result);
+				Assert.False(await read);
 				new FileStream(ch1.FullName, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 				Assert.True(File.Exists(path));
 				Directory.Delete(dir, true);
