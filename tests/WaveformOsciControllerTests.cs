@@ -112,12 +112,12 @@ namespace MelviRix.Osci.Tests
 				}
 
 				// the device goes away partway through a long waveform: the data files are closed all the same
+				var ch1 = new FileInfo(Path.Combine(dir, "wave", "ch1.dat"));
 				File.Delete(path);
-				File.Delete(Path.Combine(dir, "wave", "ch1.dat"));
+				ch1.Delete();
 				sim.Device.RecordLength = 10000000;
 				Assert.True(controller.StartSingleAcq() && controller.ForceTrigger());
 				var read = Task.Run(() => controller.GetLastWaveform(out exist, out provider, out triggerDataNo));
-				var ch1 = new FileInfo(Path.Combine(dir, "wave", "ch1.dat"));
 				Assert.True(Sim.WaitFor(() => { ch1.Refresh(); return ch1.Exists && ch1.Length > 0; }));
 				sim.Device.Stop();
 				Assert.False(await read);
