@@ -679,8 +679,8 @@ namespace MelviRix.Osci
 					// 采集数据索引更新
 					if(comm.ExecLatch())
 					{
-						var latchCount = (long)0;
-						var currPos = (long)0;
+						long latchCount = 0;
+						long currPos = 0;
 
 						ret = comm.GetLatchCount(ref latchCount, ref isEnd);
 
