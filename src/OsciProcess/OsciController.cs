@@ -705,9 +705,7 @@ namespace MelviRix.Osci
 									byte[] dataBytes = null;
 									if (comm.GetRawData(comm.Device.Channels[i].ChNo, comm.Device.Channels[i].SubChNo, comm.Device.Channels[i].SampleRateRatio, lastLatchCount, latchCount, ref dataBytes, ref currPos))
 									{
-                                        var no = lastDataNo;
-										var index = i;
-                                        dataQueue.Enqueue(Tuple.Create(index, no, dataBytes));
+                                        dataQueue.Enqueue(Tuple.Create(i, lastDataNo, dataBytes));
 
                                         if(processTask == null)
                                         {
