@@ -519,7 +519,7 @@ namespace MelviRix.Osci
         {
             if (fileDataProvider != null && NeedWriteFile())
             {
-                ((MemDataProvider)fileDataProvider).AppendData(channelIndex, dataNo, buffer);
+                fileDataProvider.AppendData(channelIndex, dataNo, buffer);
             }
         }
 
