@@ -452,14 +452,14 @@ namespace MelviRix.Osci
 			{
 				index = (short)tagIndex,
 				devIndex = 0,
-				devChNo = (short)tagIndex,
+				devChNo = tagIndex,
 				dataType = (short)DscDataType.BCD4,
 				decimalPoint = 6,
 				tagNo = ch.ChLabel,
 				tagComment = ch.ChLabel,
 				channelInfo = new ChannelInfo()
 				{
-					no = (short)tagIndex,
+					no = tagIndex,
 					type = (short)ChannelType.ANALOG_CHANNEL_INPUT,
 					decimalPoint = 6,
 
