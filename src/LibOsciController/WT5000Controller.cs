@@ -475,12 +475,12 @@ namespace MelviRix.Osci
 					tagComment = ch.ChLabel,
 					unit = ch.Unit,
 
-					alarmTypes = new short[4],
-					alarmValues = new double[4]
+					alarmTypes = new short[ConUtil.SC_MAX_ALM_LEVEL],
+					alarmValues = new double[ConUtil.SC_MAX_ALM_LEVEL]
 				}
 			};
 
-			for (ii = 0; ii < 4; ii++)
+			for (ii = 0; ii < ConUtil.SC_MAX_ALM_LEVEL; ii++)
 			{
 				tagInfo.channelInfo.alarmTypes[ii] = (short)AlarmType.ALARM_NONE;
 				tagInfo.channelInfo.alarmValues[ii] = 0.0f;
