@@ -434,10 +434,10 @@ namespace MelviRix.Osci
 
 			if (comm != null)
 			{
-				int numDscDev = comm.Device.Channels.Count;
+				int chCount = comm.Device.Channels.Count;
 
-				tagInfos = new List<TagInfo>(numDscDev);
-				for (int ii = 0; ii < numDscDev; ii++)
+				tagInfos = new List<TagInfo>(chCount);
+				for (int ii = 0; ii < chCount; ii++)
 					tagInfos.Add(Convert(ii, comm.Device.Channels[ii]));
 			}
 
