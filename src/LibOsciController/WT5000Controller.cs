@@ -315,9 +315,9 @@ namespace MelviRix.Osci
 			{
 				long	currDtNo = System.DateTime.Now.Ticks;
 
-				if (dtTimerNo == 0 || (currDtNo - dtTimerNo) < 30 * 10000000)
+				if (dtTimerNo == 0 || (currDtNo - dtTimerNo) < 30 * TimeSpan.TicksPerSecond)
 				{
-					if (currDtNo - dtLastNo > 0.25f * 10000000)
+					if (currDtNo - dtLastNo > 0.25f * TimeSpan.TicksPerSecond)
 					{
 						dtLastNo = currDtNo;
 

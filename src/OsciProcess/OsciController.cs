@@ -463,7 +463,7 @@ namespace MelviRix.Osci
                 long refreshTick = 0;
 				while(!stopFlag)
 				{
-					if (DateTime.Now.Ticks - refreshTick > 50*10000)	// 50 ms
+					if (DateTime.Now.Ticks - refreshTick > 50*TimeSpan.TicksPerMillisecond)	// 50 ms
 					{
 						refreshTick = DateTime.Now.Ticks;
 
